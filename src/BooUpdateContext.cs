@@ -1,8 +1,6 @@
-using APIUpdater.Framework.Changes;
 using APIUpdater.Framework.Core;
 using APIUpdater.Framework.Core.Replacements;
 using APIUpdater.Framework.Configuration;
-using BooUpdater.LanguageFeatures;
 using Boo.Lang.Compiler.Ast;
 
 namespace BooUpdater

@@ -6,9 +6,7 @@ using Boo.Lang.Compiler.TypeSystem.Internal;
 using Boo.Lang.Compiler.TypeSystem.Reflection;
 
 using APIUpdater.Framework.Core;
-using APIUpdater.Framework.Library;
 using APIUpdater.Framework.Log;
-using APIUpdater.Framework.Rules;
 using APIUpdater.Framework.Util;
 
 namespace BooUpdater
