@@ -21,33 +21,22 @@ namespace APIUpdater.Framework.Util
 
 		/// <summary>
 		/// Parses "[Assembly]Ns.Outer/Inner": the optional bracketed prefix is the defining
-		/// assembly, and '/' (or '+') separates nested types. Dots inside generic arguments
-		/// ("List&lt;System.Int32&gt;") are not namespace separators.
+		/// assembly, and '/' (or '+') separates nested types.
 		/// </summary>
 		public static TypeReferenceSpec ParseType(this string typeName)
 		{
-			if (string.IsNullOrWhiteSpace(typeName))
-				return null;
-			var text = typeName.Trim();
 			string assembly = null;
-			if (text.StartsWith("[", StringComparison.Ordinal))
+			if (typeName.StartsWith("[", StringComparison.Ordinal))
 			{
-				var close = text.IndexOf(']');
-				if (close > 0)
-				{
-					assembly = text.Substring(1, close - 1).Trim();
-					text = text.Substring(close + 1).Trim();
-				}
+				var close = typeName.IndexOf(']');
+				assembly = typeName.Substring(1, close - 1);
+				typeName = typeName.Substring(close + 1);
 			}
 
-			var names = SplitTopLevel(text, '/', '+');
-			string ns = null;
-			var dot = SplitTopLevel(names[0], '.');
-			if (dot.Count > 1)
-			{
-				ns = string.Join(".", dot.Take(dot.Count - 1));
-				names[0] = dot[dot.Count - 1];
-			}
+			var names = typeName.Split('/', '+');
+			var lastDot = names[0].LastIndexOf('.');
+			var ns = lastDot < 0 ? null : names[0].Substring(0, lastDot);
+			names[0] = names[0].Substring(lastDot + 1);
 
 			TypeReferenceSpec spec = null;
 			foreach (var name in names)
@@ -55,27 +44,6 @@ namespace APIUpdater.Framework.Util
 				spec = new TypeReferenceSpec(assembly, ns, name) { DeclaringType = spec };
 			}
 			return spec;
-		}
-
-		private static List<string> SplitTopLevel(string text, params char[] separators)
-		{
-			var parts = new List<string>();
-			int depth = 0, start = 0;
-			for (int i = 0; i < text.Length; i++)
-			{
-				var c = text[i];
-				if (c == '<' || c == '[')
-					depth++;
-				else if (c == '>' || c == ']')
-					depth--;
-				else if (depth == 0 && Array.IndexOf(separators, c) >= 0)
-				{
-					parts.Add(text.Substring(start, i - start));
-					start = i + 1;
-				}
-			}
-			parts.Add(text.Substring(start));
-			return parts;
 		}
 
 		public static TypeReferenceSpec AsTypeReferenceSpec(this ParameterInfo parameter, bool includeAssembly)
@@ -100,9 +68,7 @@ namespace APIUpdater.Framework.Util
 		/// </summary>
 		public static MemberReferenceReplacementConfig FindMatch(this IEnumerable<MemberReferenceReplacementConfig> configs, MemberReferenceSpec spec)
 		{
-			if (configs == null || spec == null)
-				return null;
-			var matching = configs.Where(c => c != null && c.Source != null && c.Source.Matches(spec)).ToList();
+			var matching = configs.Where(c => c.Source.Matches(spec)).ToList();
 			return matching.FirstOrDefault(c => c.Source.MemberName == spec.MemberName) ?? matching.FirstOrDefault();
 		}
 
@@ -113,10 +79,9 @@ namespace APIUpdater.Framework.Util
 		/// </summary>
 		public static IEnumerable<string> CollectAssemblyReferencesAndDependencies(this IEnumerable<string> paths)
 		{
-			var comparer = OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal;
-			var seen = new HashSet<string>(comparer);
+			var seen = new HashSet<string>();
 			var result = new List<string>();
-			foreach (var path in paths ?? Enumerable.Empty<string>())
+			foreach (var path in paths)
 			{
 				var full = Path.GetFullPath(path);
 				if (seen.Add(full))
@@ -137,20 +102,11 @@ namespace APIUpdater.Framework.Util
 
 		private static IEnumerable<string> ReferencedAssemblyNames(string path)
 		{
-			try
+			using (var stream = File.OpenRead(path))
+			using (var pe = new PEReader(stream))
 			{
-				using (var stream = File.OpenRead(path))
-				using (var pe = new PEReader(stream))
-				{
-					if (!pe.HasMetadata)
-						return Enumerable.Empty<string>();
-					var reader = pe.GetMetadataReader();
-					return reader.AssemblyReferences.Select(h => reader.GetString(reader.GetAssemblyReference(h).Name)).ToList();
-				}
-			}
-			catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is BadImageFormatException || e is InvalidOperationException)
-			{
-				return Enumerable.Empty<string>();
+				var reader = pe.GetMetadataReader();
+				return reader.AssemblyReferences.Select(h => reader.GetString(reader.GetAssemblyReference(h).Name)).ToList();
 			}
 		}
 	}
