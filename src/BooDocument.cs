@@ -67,14 +67,11 @@ namespace BooUpdater
             {
                 offset--;
                 
-                // A carriage return takes up no column, so only the offset moves.
-                if (curr == '\r') continue;
-
                 column--;
 
-                // Line breaks and tabs make the column unpredictable when moving backwards, so the
-                // position is recomputed by a forward scan.
-                if (curr == '\n' || curr == '\t')
+                // Line breaks, carriage returns and tabs make the column unpredictable when moving
+                // backwards, so the position is recomputed by a forward scan.
+                if (curr == '\n' || curr == '\r' || curr == '\t')
                 {
                     var realLocation = OffsetToSourceLocation(offset);
                     column = realLocation.Column;

@@ -86,8 +86,8 @@ namespace BooUpdater
             }
 
             var at = new SourcePosition(wrapping.EndSourceLocation.Line, wrapping.EndSourceLocation.Column);
-            // This is a zero-width removal at the invocation's end, recorded before any
-            // insertions.
+            // This removes the invocation's closing ')' (a range holds both ends), recorded before
+            // any insertions.
             UpdateCollector.Remove(new SourceRange(at, at), node.LexicalInfo);
 
 			var firstArgument = wrapping.Arguments.FirstOrDefault();
@@ -99,7 +99,7 @@ namespace BooUpdater
             var varName = UniqueNameProvider.Instance.MakeName(node.Name, firstArgument.LexicalInfo.Line, firstArgument.LexicalInfo.Column);
             // Only the first argument gets a declaration inserted in front of it. The rest are
             // introduced by the separators added in the loop.
-            UpdateCollector.Insert(firstArgument.SourcePosition(), LanguageTraits.VarDeclaration + varName + " = ", node.LexicalInfo);
+            UpdateCollector.Insert((firstArgument.FindExpressionRoot() ?? firstArgument).SourcePosition(), LanguageTraits.VarDeclaration + varName + " = ", node.LexicalInfo);
 
             var startLocation = ExpressionStatementStartFor(node);
             foreach (var arg in wrapping.Arguments.Skip(1))

@@ -36,7 +36,7 @@ namespace BooUpdater
 
 		private void UpdateUnresolvedComponentType(MethodInvocationExpression node)
 		{
-			var arg = node.Arguments.Single();
+			var arg = node.Arguments.Single().FindExpressionRoot() ?? node.Arguments.Single();
 			var memberReferenceExpression = node.Target as MemberReferenceExpression;
 			// For a call like a.b.M(x) the receiver is a.b; for a bare M(x) the target itself
 			// stands in.
