@@ -233,7 +233,7 @@ namespace BooUpdater
 				var method = (Method) internalMethod.Node;
 				// A return type that failed to resolve cannot be described, so Null is returned.
 				if (method.ReturnType.Entity is Error) return MemberReferenceSpec.Null;
-				Func<IEntity,string> fullNameExtractor = (IEntity e) => (e is ExternalType ? ((ExternalType)e).ActualType.FullName : ((TypeDefinition) e).FullName).NormalizedAsILInnerClassName();
+				Func<IEntity,string> fullNameExtractor = (IEntity e) => (e is ExternalType ? ((ExternalType)e).ActualType.FullName : ((AbstractInternalType) e).TypeDefinition.FullName).NormalizedAsILInnerClassName();
 				
 				return new MemberReferenceSpec(method.DeclaringType.Entity.AsReferenceSpec(), 
 				                               method.Name, 

@@ -231,12 +231,12 @@ namespace BooUpdater.Tests
 		[Fact]
 		public void SignatureChangeRemovesConsecutiveArgumentsInOrder()
 		{
-			const string methods = "\tdef M(a as int, b as int, c as int):\n\t\tpass\n\n\tdef F() as int:\n\t\treturn 1\n\n\tdef G() as int:\n\t\treturn 2\n\n\tdef H():\n";
-			var configuration = Removing("Test::M", new[] { 1, 2 }, "System.Int32", "System.Int32", "System.Int32");
+			const string methods = "\tdef M(a as Test, b as int, c as int):\n\t\tpass\n\n\tdef F() as int:\n\t\treturn 1\n\n\tdef G() as int:\n\t\treturn 2\n\n\tdef H():\n";
+			var configuration = Removing("Test::M", new[] { 1, 2 }, "Test", "System.Int32", "System.Int32");
 
-			var result = Updater.Run(configuration, Header + methods + "\t\tself.M(1, F(), G())\n");
+			var result = Updater.Run(configuration, Header + methods + "\t\tself.M(self, F(), G())\n");
 
-			Assert.Equal(Header + methods + "\t\tM_14_20 = F()\n\t\tM_14_25 = G()\n\t\tself.M(1)\n", result.Text);
+			Assert.Equal(Header + methods + "\t\tM_14_23 = F()\n\t\tM_14_28 = G()\n\t\tself.M(self)\n", result.Text);
 		}
 
 		[Fact]
