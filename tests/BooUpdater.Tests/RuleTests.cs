@@ -185,6 +185,15 @@ namespace BooUpdater.Tests
 			Assert.Equal(Header + "\tdef F():\n\t\tgo = GetGameObject()\n", Updater.Run(configuration, Header + "\tdef F():\n\t\tgo = gameObject\n").Text);
 		}
 
+		[Fact]
+		public void MemberReferenceReplacerRenamesAGenericMethodReferenceOfAnOverloadedName()
+		{
+			var configuration = Replacing("UnityEngine.Component::GetComponent", "UnityEngine.Component::GetComponentInChildren", true);
+			const string body = "\tdef F(t as Test):\n\t\tb = t.GetComponent[of Rigidbody]()\n";
+
+			Assert.Equal(Header + body.Replace("GetComponent[", "GetComponentInChildren["), Updater.Run(configuration, Header + body).Text);
+		}
+
 		static ConfigurationProvider AddComponentByString()
 		{
 			var configuration = new ConfigurationProvider();
