@@ -99,7 +99,7 @@ namespace BooUpdater
 
         /// <summary>
         /// Finds toBeFollowed at or after start and returns the first non-whitespace position after
-        /// it, or null when toBeFollowed is absent.
+        /// it, or null when toBeFollowed is absent or only whitespace follows it.
         /// </summary>
         public SourceLocation TokenSourceLocationFollowing(LexicalInfo start, string toBeFollowed)
 		{
@@ -112,7 +112,7 @@ namespace BooUpdater
 
 			while (_text.Length > followingToBeFollowed && Char.IsWhiteSpace(_text[followingToBeFollowed])) followingToBeFollowed++;
 
-			return followingToBeFollowed > _text.Length ? null : OffsetToSourceLocation(followingToBeFollowed);
+			return followingToBeFollowed >= _text.Length ? null : OffsetToSourceLocation(followingToBeFollowed);
 		}
 
 		/// <summary>

@@ -159,10 +159,9 @@ namespace BooUpdater
 		{
 			base.OnListLiteralExpression (node);
 			EnsureDocumentInitialized(node);
-			// Searches for ']' from the last item's end on the list's start line. The item's line
-			// is not used, so a list spread over several lines searches from the wrong line. An
-			// empty list searches from the list's own start.
-			LexicalInfo lastItemEndPosition = node.Items.Last == null ? node.LexicalInfo : new LexicalInfo (string.Empty, node.LexicalInfo.Line, node.Items.Last.EndSourceLocation.Column);
+			// Searches for ']' from the last item's end. An empty list searches from the list's own
+			// start.
+			LexicalInfo lastItemEndPosition = node.Items.Last == null ? node.LexicalInfo : new LexicalInfo (string.Empty, node.Items.Last.EndSourceLocation.Line, node.Items.Last.EndSourceLocation.Column);
 			node.EndSourceLocation = doc.FindNext (lastItemEndPosition, ']');
 		}
 		
@@ -337,8 +336,8 @@ namespace BooUpdater
 			base.OnArrayLiteralExpression (node);
 			HandleArrayAndListLiteralExpression (node, node.Items, ')');
 			// Array literals are parenthesised in the source, so the position goes one past the
-			// closing ')'.
-			LexicalInfo = FindPositionAfterClosingParenthesis (LexicalInfo);
+			// closing ')'; for an empty one it is past it already.
+			if (node.Items.Count > 0) LexicalInfo = FindPositionAfterClosingParenthesis (LexicalInfo);
 		}
 
 		public override void OnListLiteralExpression (ListLiteralExpression node)

@@ -54,7 +54,8 @@ namespace BooUpdater
 
 			LanguageTraits.WrapStatementsInBlockIfNeeded(node, UpdateCollector);
 
-            // This is the invocation's start, which the visitor treats as the member's start.
+            // This is the invocation's start, or the member's end when it is not called, which the
+            // visitor treats as the member's start.
             var memberStartLocation = EndSourceLocationFor(node);
 
             var varName = UniqueNameProvider.Instance.MakeName(node.Name, node.LexicalInfo.Line, node.LexicalInfo.Column);
@@ -64,13 +65,13 @@ namespace BooUpdater
 		}
 
 		/// <summary>
-		/// Callers must ensure the parent is a method invocation, since the cast throws otherwise.
+		/// The wrapping invocation's start when the member is called, otherwise the member's own end.
 		/// </summary>
 		private Boo.Lang.Compiler.Ast.SourceLocation EndSourceLocationFor(MemberReferenceExpression node)
 		{
-			var wrapping = (MethodInvocationExpression)node.ParentNode;
+			var wrapping = node.ParentNode as MethodInvocationExpression;
 
-			return wrapping.LexicalInfo;
+			return wrapping != null ? wrapping.LexicalInfo : node.EndSourceLocation;
         }
 
 		/// <summary>
@@ -189,10 +190,10 @@ namespace BooUpdater
 
         public override void OnReferenceExpression(ReferenceExpression node)
         {
-            // Assumes the grandparent is an invocation. A call with no arguments gets an empty
-            // statement in place of the bare reference so that the line stays valid.
-            var method = (MethodInvocationExpression)node.ParentNode.ParentNode;
-            var empty = method.Arguments.Count != 0 ?
+            // A call with no arguments, or a member that is not called, gets an empty statement in
+            // place of the bare reference so that the line stays valid.
+            var method = node.ParentNode.ParentNode as MethodInvocationExpression;
+            var empty = method != null && method.Arguments.Count != 0 ?
                 String.Empty :
                 remover.LanguageTraits.EmptyStatement;
 

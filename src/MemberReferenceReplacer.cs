@@ -117,9 +117,8 @@ namespace BooUpdater
                 return false;
 
             var firstParameterType = replacement.Target.ParameterTypes.ElementAt(0).ParseType();
-            // Assumes the member's target resolves to a parameter, since the cast throws for any
-            // other entity.
-            return ((Boo.Lang.Compiler.TypeSystem.Internal.InternalParameter)node.Target.Entity).Type.FullName.ParseType().Matches(firstParameterType);
+            // The target's type, whether it is a parameter, a local, a field or any other expression.
+            return node.Target.ExpressionType.FullName.ParseType().Matches(firstParameterType);
         }
 
         private bool ParametersMatch(MethodInfo method, MemberReferenceSpec target)

@@ -37,6 +37,7 @@ namespace BooUpdater
 			// Reset per invocation so that a removal at index 0 is not treated as continuing a run
 			// from an earlier call.
 			lastRemovedIndex = -1;
+			lastArgNotRemoved = null;
 			base.ProcessInvocation (invocation, methodName, removals);
 		}
 

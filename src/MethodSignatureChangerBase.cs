@@ -19,10 +19,10 @@ namespace BooUpdater
 		public override void OnMemberReferenceExpression (MemberReferenceExpression node)
 		{
 			base.OnMemberReferenceExpression (node);
-			// Invocations are handled in OnMethodInvocationExpression. A bare reference to a
-			// configured method is a delegate and can only be reported.
+			// Invocations are handled in OnMethodInvocationExpression. Any other reference to a
+			// configured method, such as a call's argument, is a delegate and can only be reported.
 			var mie = node.ParentNode as MethodInvocationExpression;
-			if (mie != null)
+			if (mie != null && mie.Target == node)
 				return;
 			IMethod resolvedMethod;
 			var conf = ConfiguredUpdateFor (node, out resolvedMethod);

@@ -113,10 +113,10 @@ namespace BooUpdater
 				if (targetReference == null)
 					return null;
 
-				var other = targetReference.Entity.AsReferenceSpec();
+				var other = (targetReference.Entity as IExternalEntity)?.AsReferenceSpec() ?? MemberReferenceSpec.Null;
 				// SingleOrDefault throws if more than one configuration entry matches.
 				return Configuration.StringBasedMethodsToReplace.SingleOrDefault(
-					c => c.Source.DeclaringType.Matches(other));
+					c => c.Source.Matches(other));
 			}
 
 			var candidateTarget = memberReferenceExpression.Entity as IExternalEntity;

@@ -34,6 +34,8 @@ namespace UnityEngine
 
 	public class GameObject : Object
 	{
+		public GameObject() {}
+		public GameObject(string name) {}
 		public T AddComponent<T>() { return default(T); }
 		[Obsolete("Use AddComponent<T>() (UnityUpgradable)", true)]
 		public Component AddComponent(string className) { return null; }
@@ -41,6 +43,11 @@ namespace UnityEngine
 		public void SampleAnimation(AnimationClip clip, float time) {}
 		[Obsolete("Use SetActive (UnityUpgradable)", true)]
 		public void SetActiveRecursively(bool state) {}
+	}
+
+	public static class GameObjectExtensions
+	{
+		public static void SetActive(this GameObject go, bool value) {}
 	}
 
 	public class Rigidbody : Component

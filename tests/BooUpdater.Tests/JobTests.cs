@@ -47,6 +47,10 @@ namespace BooUpdater.Tests
 		public void RenamesMemberReference()
 		{
 			Assert.Equal(Header + "\t\tObject.Destroy(go)\n", Run(DestroyObjectToDestroy(), Header + "\t\tObject.DestroyObject(go)\n").Text);
+
+			var toExtension = new ConfigurationProvider();
+			toExtension.MemberReferencesToReplace.Add(new MemberReferenceReplacementConfig { Source = Member("UnityEngine.GameObject::SetActiveRecursively", true, "System.Boolean"), Target = Member("UnityEngine.GameObjectExtensions::SetActive", true, "UnityEngine.GameObject", "System.Boolean") });
+			Assert.Equal(Header + "\t\tother = go\n\t\tother.SetActive(true)\n", Run(toExtension, Header + "\t\tother = go\n\t\tother.SetActiveRecursively(true)\n").Text);
 		}
 
 		[Fact]
@@ -74,6 +78,7 @@ namespace BooUpdater.Tests
 			configuration.StringBasedMethodsToReplace.Add(new StringBasedMethodReplacerConfig { Source = Member("UnityEngine.GameObject::AddComponent", true, "System.String") });
 			var result = Run(configuration, Header + "\t\tgo.AddComponent(\"Rigidbody\")\n");
 			Assert.Equal(Header + "\t\tgo.AddComponent[of Rigidbody]()\n", result.Text);
+			Assert.Null(Run(configuration, Header + "\t\tplayer = GameObject(\"Player\")\n").Text);
 		}
 
 		[Fact]
@@ -90,8 +95,9 @@ namespace BooUpdater.Tests
 		{
 			var configuration = new ConfigurationProvider();
 			configuration.MemberReferencesToRemove.Add(new MemberReferenceReplacementConfig { Source = Member("UnityEngine.GameObject::SetActiveRecursively", true, "System.Boolean") });
-			var result = Run(configuration, Header + "\t\tgo.SetActiveRecursively(false)\n");
-			Assert.Equal(Header + "\t\tSetActiveRecursively_5_33 = false\n", result.Text);
+			configuration.MemberReferencesToRemove.Add(new MemberReferenceReplacementConfig { Source = Member("UnityEngine.Object::name") });
+			var result = Run(configuration, Header + "\t\tgo.SetActiveRecursively(false)\n\t\tGetComponent[of Rigidbody]().name\n\t\tgo.name\n");
+			Assert.Equal(Header + "\t\tSetActiveRecursively_5_33 = false\n\t\tname_6_38 = GetComponent[of Rigidbody]()\n\t\tpass\n", result.Text);
 		}
 
 		[Fact]
@@ -107,7 +113,7 @@ namespace BooUpdater.Tests
 		public void LogsUnresolvedExpressions()
 		{
 			var configuration = new ConfigurationProvider();
-			configuration.PropertiesToReplace.Add(new PropertyReplacementConfig { Source = Member("UnityEngine.Component::transform"), PropertyType = "Transform" });
+			configuration.PropertiesToReplace.Add(new PropertyReplacementConfig { Source = Member("UnityEngine.Object::name"), PropertyType = "Transform" });
 			var result = Run(configuration, Header + "\t\tmissing.velocity = rigidbody.velocity\n");
 			Assert.Null(result.Text);
 			Assert.Contains("[Error]: Failed to resolve 'missing' expression.", result.Log);

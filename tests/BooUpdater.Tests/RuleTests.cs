@@ -235,17 +235,22 @@ namespace BooUpdater.Tests
 			var result = Updater.Run(configuration, Header + "\tdef F(body as Rigidbody):\n\t\tbody.AddForce(Vector3.zero, Spin())\n" + tail);
 
 			Assert.Equal(Header + "\tdef F(body as Rigidbody):\n\t\tAddForce_5_41 = Spin()\n\t\tbody.AddForce(Vector3.zero)\n" + tail, result.Text);
+
+			const string count = "\n\tdef Count(items as object) as int:\n\t\treturn 1\n";
+			result = Updater.Run(configuration, Header + "\tdef F(body as Rigidbody):\n\t\tbody.AddForce(Vector3.zero, Count(()))\n" + count);
+			Assert.Equal(Header + "\tdef F(body as Rigidbody):\n\t\tAddForce_5_42 = Count(())\n\t\tbody.AddForce(Vector3.zero)\n" + count, result.Text);
 		}
 
 		[Fact]
 		public void SignatureChangeRemovesConsecutiveArgumentsInOrder()
 		{
-			const string methods = "\tdef M(a as Test, b as int, c as int):\n\t\tpass\n\n\tdef F() as int:\n\t\treturn 1\n\n\tdef G() as int:\n\t\treturn 2\n\n\tdef H():\n";
+			const string methods = "\tdef M(a as Test, b as int, c as int):\n\t\tpass\n\n\tdef N(b as int, c as int):\n\t\tpass\n\n\tdef F() as int:\n\t\treturn 1\n\n\tdef G() as int:\n\t\treturn 2\n\n\tdef H():\n";
 			var configuration = Removing("Test::M", new[] { 1, 2 }, "Test", "System.Int32", "System.Int32");
+			configuration.MethodSignatureChanges.Add(new MethodSignatureChangeConfig { Source = Updater.Member("Test::N", true, "System.Int32", "System.Int32"), Removals = new[] { 0, 1 } });
 
-			var result = Updater.Run(configuration, Header + methods + "\t\tself.M(self, F(), G())\n");
+			var result = Updater.Run(configuration, Header + methods + "\t\tself.M(self, F(), G())\n\t\tself.N(F(), G())\n");
 
-			Assert.Equal(Header + methods + "\t\tM_14_23 = F()\n\t\tM_14_28 = G()\n\t\tself.M(self)\n", result.Text);
+			Assert.Equal(Header + methods + "\t\tM_17_23 = F()\n\t\tM_17_28 = G()\n\t\tself.M(self)\n\t\tN_18_17 = F()\n\t\tN_18_22 = G()\n\t\tself.N()\n", result.Text);
 		}
 
 		[Fact]
