@@ -118,10 +118,10 @@ namespace BooUpdater
 			var internalType = entity as AbstractInternalType;
 			if (internalType != null) return TypeReferenceSpecFor(internalType.TypeDefinition);
 			
-			var tp = entity as ExternalConstructor;
-			if (tp == null) return null;
+			var constructor = entity as ExternalConstructor;
+			if (constructor == null) return null;
 			
-			var et = (ExternalType) tp.DeclaringType;				
+			var et = (ExternalType) constructor.DeclaringType;				
 			return AsTypeReference(et.ActualType);
 		}
 

@@ -171,9 +171,9 @@ namespace BooUpdater
             }
         }
 
-        protected virtual MemberReferenceReplacementConfig ConfigFor(MemberReferenceSpec tbf)
+        protected virtual MemberReferenceReplacementConfig ConfigFor(MemberReferenceSpec toBeFound)
         {
-            return Configuration.MemberReferencesToReplace.FindMatch(tbf);
+            return Configuration.MemberReferencesToReplace.FindMatch(toBeFound);
         }
 
         private bool IsExplicityMethodInvocation(Node node)

@@ -18,9 +18,9 @@ namespace BooUpdater
         {
         }
 
-        protected override MemberReferenceReplacementConfig ConfigFor(MemberReferenceSpec tbf)
+        protected override MemberReferenceReplacementConfig ConfigFor(MemberReferenceSpec toBeFound)
         {
-            return Configuration.MethodRetargets.SingleOrDefault(candidate => candidate.Source.Matches(tbf));
+            return Configuration.MethodRetargets.SingleOrDefault(candidate => candidate.Source.Matches(toBeFound));
         }
 
         protected override void ApplyReplacement(MemberReferenceExpression node, MemberReferenceReplacementConfig replacement)
