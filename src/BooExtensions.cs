@@ -185,7 +185,7 @@ namespace BooUpdater
 			if (entity.EntityType != EntityType.Method)
 			{
 				var propertyEntity = (IMember) entity;
-				var returnType = ((ITypedEntity) propertyEntity).Type.ElementType;
+				var returnType = propertyEntity.Type.ElementType;
 			
 				return new MemberReferenceSpec(declaringType.AsTypeReference(), 
 				                               entity.MemberInfo.Name, 

@@ -104,9 +104,9 @@ namespace BooUpdater
 			// list.
 			if (IsFirstArg(argIndex) || lastArgNotRemoved == null)
 			{
-				var invStart = ((Node)Invocation).LexicalInfo.SourcePosition ();
+				var invStart = Invocation.LexicalInfo.SourcePosition ();
 				var removeKeepingParensRange = new SourceRange (invStart, invStart);
-				UpdateCollector.Replace (removeKeepingParensRange, "()", ((Node)Invocation).LexicalInfo);
+				UpdateCollector.Replace (removeKeepingParensRange, "()", Invocation.LexicalInfo);
 			}
 			else
 			{
