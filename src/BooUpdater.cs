@@ -82,7 +82,7 @@ namespace BooUpdater {
 		private BooUpdateContext CompileScripts (IEnumerable<SourceFile> inputs, IEnumerable<string> defines, IEnumerable<string> references)
 		{
 			var context = new BooUpdateContext (_configurationProvider, TabSize) {
-				Listener = new ConsoleUpdateListener (APIUpdater.Framework.Log.LogLevel.Detail, "Script Updater")
+				Listener = new ConsoleUpdateListener (LogLevel.Detail, "Script Updater")
 			};
 			CreatAndInitializeCompiler (context, inputs, defines, references);
 			var result = _compiler.Run ();
@@ -109,12 +109,12 @@ namespace BooUpdater {
 				return;
 			
 			context.Listener.Log (
-			    APIUpdater.Framework.Log.LogLevel.Info,
+			    LogLevel.Info,
 			    "Script '{0}' has compiler errors. This may cause some updates to not be applied as expected.", 
 			    reportableErrors.First ().LexicalInfo.FullPath
 				);
 			foreach (var error in reportableErrors)
-				context.Listener.Log (APIUpdater.Framework.Log.LogLevel.Info, error.ToString().NormalizeForStringFormat());
+				context.Listener.Log (LogLevel.Info, error.ToString().NormalizeForStringFormat());
 		}
 		
 		protected virtual ReplacingAstVisitor[] PostProcessPipeline (ReplacingAstVisitor[] pipeline, BooUpdateContext context)

@@ -67,7 +67,7 @@ namespace BooUpdater
 		/// <summary>
 		/// The wrapping invocation's start when the member is called, otherwise the member's own end.
 		/// </summary>
-		private Boo.Lang.Compiler.Ast.SourceLocation EndSourceLocationFor(MemberReferenceExpression node)
+		private SourceLocation EndSourceLocationFor(MemberReferenceExpression node)
 		{
 			var wrapping = node.ParentNode as MethodInvocationExpression;
 
@@ -127,7 +127,7 @@ namespace BooUpdater
 		/// When the target is an invocation, the start is moved left by the length of any
 		/// artificial node that the compiler added before the visible target.
 		/// </summary>
-		private Boo.Lang.Compiler.Ast.LexicalInfo ExpressionStatementStartFor(MemberReferenceExpression node)
+		private LexicalInfo ExpressionStatementStartFor(MemberReferenceExpression node)
 		{
 			var source = node.Target as MethodInvocationExpression;
 			return source != null
@@ -218,7 +218,7 @@ namespace BooUpdater
             RemoveMemberAndAssignTargetToLocalVar(node.LexicalInfo, node.ParentNode.LexicalInfo.OffsetedBy(0, -1));
         }
 
-        private void RemoveMemberAndAssignTargetToLocalVar(Boo.Lang.Compiler.Ast.LexicalInfo targetExpressionStartLocation, Boo.Lang.Compiler.Ast.LexicalInfo memberStartLocation)
+        private void RemoveMemberAndAssignTargetToLocalVar(LexicalInfo targetExpressionStartLocation, LexicalInfo memberStartLocation)
         {
             var invocation = toBeRemoved.ParentNode as MethodInvocationExpression;
             // When arguments follow, the member is replaced by a statement separator so the
