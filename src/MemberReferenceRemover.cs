@@ -178,7 +178,7 @@ namespace BooUpdater
 
             node.Target.Accept(rootExtractor);
 
-            RemoveMemberAndAssignTargetToLocalVar(node.LexicalInfo.AtColumn(rootExtractor.LexicalInfo.Column - remover.LanguageTraits.ArtificialAstNodeLength(node)), node.ParentNode.LexicalInfo.OffsetedBy(0, -1));
+            RemoveMemberAndAssignTargetToLocalVar(node.LexicalInfo.AtColumn(rootExtractor.LexicalInfo.Column - remover.LanguageTraits.ArtificialAstNodeLength(node)), node.ParentNode.LexicalInfo.OffsetedBy(0, -MEMBER_REFERENCE_SEPARATOR_LENGTH));
         }
 
         public override void OnMemberReferenceExpression(MemberReferenceExpression node)
@@ -215,7 +215,7 @@ namespace BooUpdater
 
         private void OnCastExpressionInternal(Expression node)
         {
-            RemoveMemberAndAssignTargetToLocalVar(node.LexicalInfo, node.ParentNode.LexicalInfo.OffsetedBy(0, -1));
+            RemoveMemberAndAssignTargetToLocalVar(node.LexicalInfo, node.ParentNode.LexicalInfo.OffsetedBy(0, -MEMBER_REFERENCE_SEPARATOR_LENGTH));
         }
 
         private void RemoveMemberAndAssignTargetToLocalVar(LexicalInfo targetExpressionStartLocation, LexicalInfo memberStartLocation)
