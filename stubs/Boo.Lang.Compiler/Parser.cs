@@ -1,5 +1,5 @@
 // Part of the stand-in for the Boo compiler (no package registry serves Boo): a hand-written lexer and
-// recursive-descent parser for the subset of Boo that BooUpdater reads (DESIGN.md section 5).
+// recursive-descent parser for the subset of Boo that BooUpdater reads.
 // Lines and columns are 1-based; a tab advances the column to the next stop of 4, as BooDocument counts.
 using System;
 using System.Collections.Generic;
